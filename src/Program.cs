@@ -107,9 +107,9 @@ namespace uninstaller
                         result += 1;
                     }
                     Console.WriteLine(string.Format("Running uninstaller {0}", tempPath));
-                    // Runs the temp copy directly and hidden. That copy then sees its base
-                    // directory equal to the temp path and does the removal.
-                    ProcessStartInfo startInfo = new ProcessStartInfo() { CreateNoWindow = true, UseShellExecute = false, FileName = tempPath, WindowStyle = ProcessWindowStyle.Hidden };
+                    // Runs the temp copy directly and hidden, passing it this process's id. That copy
+                    // then sees its base directory equal to the temp path and does the removal.
+                    ProcessStartInfo startInfo = new ProcessStartInfo() { CreateNoWindow = true, UseShellExecute = false, FileName = tempPath, Arguments = Process.GetCurrentProcess().Id.ToString(), WindowStyle = ProcessWindowStyle.Hidden };
                     Process.Start(startInfo);
                 }
                 else
@@ -177,7 +177,23 @@ namespace uninstaller
             }
 
             // The installed folder, which holds uninstall.exe, is removed last, after the registry
-            // entries that point into it.
+            // entries that point into it and once the original started from it has exited.
+            if (args.Length > 0)
+            {
+                try
+                {
+                    var original = Process.GetProcessById(int.Parse(args[0]));
+                    while (original.HasExited == false)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+                catch (ArgumentException)
+                {
+                    // The original has already exited.
+                }
+            }
+
             if (Directory.Exists(APPLICATION_PATH) == true)
             {
                 Directory.Delete(APPLICATION_PATH, true);
