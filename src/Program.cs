@@ -89,22 +89,22 @@ namespace uninstaller
                 // Then this copy of the uninstaller can continue without running into
                 // issues with deleting itself while it's still using files from that folder.
 
-                var enginePath = Path.Combine(APPLICATION_PATH, "uninstall.exe");
-                if (File.Exists(enginePath))
+                var uninstallerPath = Path.Combine(APPLICATION_PATH, "uninstall.exe");
+                if (File.Exists(uninstallerPath))
                 {
                     // A fresh GUID name keeps earlier leftover copies from colliding, since
                     // File.Copy without overwrite throws if the target exists.
                     var fileName = string.Format("{0}.exe", Guid.NewGuid());
                     var tempPath = Path.Combine(USER_TEMP_PATH, fileName);
-                    File.Copy(enginePath, tempPath);
-                    var result = 0;
+                    File.Copy(uninstallerPath, tempPath);
+                    var attempts = 0;
                     // Waits at most 10 one-second rounds for the copy to appear, then launches it
                     // regardless.
-                    while ((File.Exists(tempPath) == false) && (result < 10))
+                    while ((File.Exists(tempPath) == false) && (attempts < 10))
                     {
-                        Console.WriteLine(string.Format("Waiting for {0} to copy. ({1})", tempPath, result + 1));
+                        Console.WriteLine(string.Format("Waiting for {0} to copy. ({1})", tempPath, attempts + 1));
                         Thread.Sleep(1000);
-                        result += 1;
+                        attempts += 1;
                     }
                     Console.WriteLine(string.Format("Running uninstaller {0}", tempPath));
                     // Runs the temp copy directly and hidden, passing it this process's id. That copy
@@ -114,7 +114,7 @@ namespace uninstaller
                 }
                 else
                 {
-                    Console.WriteLine(string.Format("Could not find {0}", enginePath));
+                    Console.WriteLine(string.Format("Could not find {0}", uninstallerPath));
                 }
 
                 // Don't execute the actual deletion code from this location and exit gracefully
