@@ -50,8 +50,7 @@ namespace uninstaller
 
             try
             {
-                var CommandCenterKey = Registry.CurrentUser.OpenSubKey(@"Software\WelroliaCommandCenter", false);
-                installed = (CommandCenterKey != null);
+                installed = Registry.CurrentUser.OpenSubKey(@"Software\WelroliaCommandCenter", false) != null;
             }
             catch (Exception)
             {
@@ -68,8 +67,7 @@ namespace uninstaller
 
             try
             {
-                var SmartZoneKey = Registry.CurrentUser.OpenSubKey(HKCU_SOFTWARE_KEY, false);
-                installed = (SmartZoneKey != null);
+                installed = Registry.CurrentUser.OpenSubKey(HKCU_SOFTWARE_KEY, false) != null;
             }
             catch (Exception)
             {
